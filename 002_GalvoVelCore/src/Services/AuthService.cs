@@ -86,7 +86,7 @@ public class AuthService
         _settings.AuthMode is AuthMode.MacAddress or AuthMode.MacAndUserPassword
             or AuthMode.IpAndMac or AuthMode.IpMacAndUserPassword;
 
-    private bool NeedsUser() =>
+    public bool NeedsUser() =>
         _settings.AuthMode is AuthMode.UserPassword or AuthMode.IpAndUserPassword
             or AuthMode.MacAndUserPassword or AuthMode.IpMacAndUserPassword;
 

@@ -80,8 +80,8 @@ public class ComplianceMonitor
     {
         const int graceHours = 6;
         var online = await UpdateChecker.CheckAsync(
-            forceRefresh: true,
-            graceHoursIfOffline: graceHours,
+            force: true,
+            intervalHours: graceHours,
             ct: ct).ConfigureAwait(false);
 
         if (!online.HasError && online.Mandatory && online.UpdateAvailable)
@@ -104,6 +104,12 @@ public class ComplianceMonitor
         Message = $"Zorunlu güncelleme (v{info.LatestVersion}) gerekli. Proxy durduruldu.",
         Update = info
     };
+}
+
+public enum ComplianceViolationKind
+{
+    LicenseInvalid,
+    MandatoryUpdate
 }
 
 public class ComplianceViolation

@@ -162,7 +162,7 @@ public class ConnectionManager
 
     public int Count => _conns.Count;
 
-    public (long sent, long recv) Totals()
+    public (long Sent, long Received) Totals()
     {
         long s = 0, r = 0;
         foreach (var c in _conns.Values)

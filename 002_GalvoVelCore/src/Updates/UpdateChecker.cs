@@ -40,7 +40,7 @@ public static class UpdateChecker
         try
         {
             using var content = new StringContent(body, Encoding.UTF8, "application/json");
-            using var response = await client.PostAsync("https://www.vendor.example/proxy/api/update.php", content, ct)
+            using var response = await client.PostAsync(LicenseConfig.ApiUrl("update.php"), content, ct)
                 .ConfigureAwait(false);
             var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
