@@ -11,19 +11,6 @@ namespace GalvoVel.Tests;
 
 public class LimitsAndLogsTests
 {
-    private static readonly Server EchoServer = Server.Echo();
-
-    private static async Task<(Client Client, byte Reply)> Socks5Connect(int proxyPort, string user, string pass)
-    {
-        var c = new Client(proxyPort);
-        await c.Send(new byte[] { 5, 1, 2 });
-        await c.ReadBytes(2);
-        await c.Send(new byte[] { 1, (byte)user.Length }.Concat(Encoding.ASCII.GetBytes(user)).Append((byte)pass.Length).Concat(Encoding.ASCII.GetBytes(pass)).ToArray());
-        await c.ReadBytes(2);
-        await c.Send(new byte[] { 5, 1, 0, 1, 127, 0, 0, 1, (byte)(EchoServer.Port >> 8), (byte)EchoServer.Port });
-        return (c, (await c.ReadBytes(10))[1]);
-    }
-
     private static ProxySettings UserSettings(Action<ProxySettings>? edit = null) => Settings(s =>
     {
         s.AuthMode = AuthMode.UserPassword;
@@ -39,10 +26,8 @@ public class LimitsAndLogsTests
         var data = new string('x', 48 * 1024);
         async Task<double> Transfer(string user, string pass)
         {
-            var (c, reply) = await Socks5Connect(host.Context.Settings.Ports.Socks5, user, pass);
-            using (c)
+            using (var c = await Socks5(host.Context.Settings.Ports.Socks5, user, pass))
             {
-                Assert.Equal(0, reply);
                 var watch = Stopwatch.StartNew();
                 await c.Send(data);
                 await c.ReadBytes(data.Length);
@@ -58,16 +43,9 @@ public class LimitsAndLogsTests
     public async Task Second_connection_of_a_user_over_the_per_user_limit_is_refused()
     {
         using var host = Start(UserSettings(s => s.MaxConnectionsPerUser = 1));
-        var (first, reply) = await Socks5Connect(host.Context.Settings.Ports.Socks5, "veli", "x");
-        using (first)
-        {
-            Assert.Equal(0, reply);
-            var (second, refused) = await Socks5Connect(host.Context.Settings.Ports.Socks5, "veli", "x");
-            second.Dispose();
-            Assert.Equal(2, refused);
-            await first.Send("still");
-            Assert.Equal("still", await first.ReadUntil("still"));
-        }
+        using var first = await Socks5(host.Context.Settings.Ports.Socks5, "veli", "x");
+        using (await Socks5(host.Context.Settings.Ports.Socks5, "veli", "x", expectReply: 2)) { }
+        await Echoes(first, "still");
     }
 
     [Fact]

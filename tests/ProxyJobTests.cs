@@ -7,40 +7,15 @@ namespace GalvoVel.Tests;
 
 public class ProxyJobTests
 {
-    private static readonly Server EchoServer = Server.Echo();
-
     private static byte[] Socks4Request(int port, byte[] ip, string user, string? host = null) =>
         new byte[] { 4, 1, (byte)(port >> 8), (byte)port }.Concat(ip).Concat(Encoding.ASCII.GetBytes(user)).Append((byte)0)
             .Concat(host == null ? Array.Empty<byte>() : Encoding.ASCII.GetBytes(host).Append((byte)0)).ToArray();
-
-    private static async Task<Client> Socks5(int proxyPort, string? user = null, string? pass = null, string host = "127.0.0.1", byte expectReply = 0)
-    {
-        var c = new Client(proxyPort);
-        await c.Send(new byte[] { 5, 1, (byte)(user == null ? 0 : 2) });
-        Assert.Equal(user == null ? 0 : 2, (await c.ReadBytes(2))[1]);
-        if (user != null)
-        {
-            await c.Send(new byte[] { 1, (byte)user.Length }.Concat(Encoding.ASCII.GetBytes(user)).Append((byte)pass!.Length).Concat(Encoding.ASCII.GetBytes(pass)).ToArray());
-            var status = (await c.ReadBytes(2))[1];
-            if (status != 0) { Assert.Equal(expectReply, status); return c; }
-        }
-        var addr = host == "127.0.0.1" ? new byte[] { 1, 127, 0, 0, 1 } : new byte[] { 3, (byte)host.Length }.Concat(Encoding.ASCII.GetBytes(host)).ToArray();
-        await c.Send(new byte[] { 5, 1, 0 }.Concat(addr).Concat(new[] { (byte)(EchoServer.Port >> 8), (byte)EchoServer.Port }).ToArray());
-        Assert.Equal(expectReply, (await c.ReadBytes(10))[1]);
-        return c;
-    }
 
     /// <summary>Mail and NNTP relays start after the CONNECT line has been read: wait for their RELAY entry.</summary>
     private static async Task Relaying(GalvoVel.Core.ProxyHost host)
     {
         for (int i = 0; i < 100 && !host.Context.Logger.Recent().Any(e => e.Action == "RELAY"); i++) await Task.Delay(50);
         await Task.Delay(200);
-    }
-
-    private static async Task Echoes(Client c, string text = "ping")
-    {
-        await c.Send(text);
-        Assert.Equal(text, await c.ReadUntil(text));
     }
 
     [Fact]

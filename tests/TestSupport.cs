@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using GalvoVel.Core;
 using GalvoVel.Core.Models;
+using Xunit;
 
 namespace GalvoVel.Tests;
 
@@ -15,6 +16,32 @@ public static class TestRun
     {
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("galvovel-run").FullName);
         Environment.SetEnvironmentVariable("GALVOVEL_API_URL", FakeVendor.Url);
+    }
+
+    public static readonly Server EchoServer = Server.Echo();
+
+    /// <summary>A SOCKS5 client connected to the echo server (reply checked), with user/password when given.</summary>
+    public static async Task<Client> Socks5(int proxyPort, string? user = null, string? pass = null, string host = "127.0.0.1", byte expectReply = 0)
+    {
+        var c = new Client(proxyPort);
+        await c.Send(new byte[] { 5, 1, (byte)(user == null ? 0 : 2) });
+        Assert.Equal(user == null ? 0 : 2, (await c.ReadBytes(2))[1]);
+        if (user != null)
+        {
+            await c.Send(new byte[] { 1, (byte)user.Length }.Concat(Encoding.ASCII.GetBytes(user)).Append((byte)pass!.Length).Concat(Encoding.ASCII.GetBytes(pass)).ToArray());
+            var status = (await c.ReadBytes(2))[1];
+            if (status != 0) { Assert.Equal(expectReply, status); return c; }
+        }
+        var addr = host == "127.0.0.1" ? new byte[] { 1, 127, 0, 0, 1 } : new byte[] { 3, (byte)host.Length }.Concat(Encoding.ASCII.GetBytes(host)).ToArray();
+        await c.Send(new byte[] { 5, 1, 0 }.Concat(addr).Concat(new[] { (byte)(EchoServer.Port >> 8), (byte)EchoServer.Port }).ToArray());
+        Assert.Equal(expectReply, (await c.ReadBytes(10))[1]);
+        return c;
+    }
+
+    public static async Task Echoes(Client c, string text = "ping")
+    {
+        await c.Send(text);
+        Assert.Equal(text, await c.ReadUntil(text));
     }
 
     public static int FreePort()
@@ -36,7 +63,7 @@ public static class TestRun
             {
                 Http = FreePort(), Socks4 = FreePort(), Socks5 = FreePort(), Ftp = FreePort(), FtpEnabled = true,
                 Telnet = FreePort(), TelnetEnabled = true, Smtp = FreePort(), SmtpEnabled = true,
-                Pop3Enabled = false, ImapEnabled = false, Nntp = FreePort(), NntpEnabled = true,
+                Nntp = FreePort(), NntpEnabled = true,
             },
         };
         s.Logging.Directory = Path.Combine(dir, "access");

@@ -83,7 +83,7 @@ public class ProxyHost : IDisposable
         {
             if (_engine == null) return;
             var saved = _settings;
-            StopInternal();
+            _engine.Stop();
             _engine = new ProxyEngine(saved);
             _engine.StatsUpdated += st => StatsUpdated?.Invoke(st);
             _engine.Context.Logger.EntryAdded += e => LogEntry?.Invoke(e);

@@ -27,10 +27,9 @@ public class Socks5ProxyServer : ProxyListenerBase
             using (client)
             {
                 var stream = client.GetStream();
-                var greeting = new byte[2];
-                if (await Read(stream, greeting, ct) < 2 || greeting[0] != 5) return;
-                var methods = new byte[greeting[1]];
-                if (await Read(stream, methods, ct) < methods.Length) return;
+                var greeting = await ReadBytes(stream, 2, ct);
+                if (greeting[0] != 5) return;
+                var methods = await ReadBytes(stream, greeting[1], ct);
 
                 byte method = Ctx.Auth.NeedsUser() ? (byte)2 : (byte)0;
                 if (!methods.Contains(method)) { await stream.WriteAsync(new byte[] { 5, 0xFF }, ct); return; }
@@ -39,8 +38,7 @@ public class Socks5ProxyServer : ProxyListenerBase
                 string? pass = null;
                 if (method == 2)
                 {
-                    var ver = new byte[1];
-                    if (await Read(stream, ver, ct) < 1 || ver[0] != 1) return;
+                    if ((await ReadBytes(stream, 1, ct))[0] != 1) return;
                     user = await ReadString(stream, ct);
                     pass = await ReadString(stream, ct);
                 }
@@ -49,8 +47,8 @@ public class Socks5ProxyServer : ProxyListenerBase
                 if (method == 2)
                     await stream.WriteAsync(new byte[] { 1, (byte)(auth.Success ? 0 : 1) }, ct);
 
-                var request = new byte[4];
-                if (await Read(stream, request, ct) < 4 || request[0] != 5) return;
+                var request = await ReadBytes(stream, 4, ct);
+                if (request[0] != 5) return;
                 string host;
                 switch (request[3])
                 {
@@ -124,22 +122,10 @@ public class Socks5ProxyServer : ProxyListenerBase
         }
     }
 
-    private static async Task<int> Read(Stream s, byte[] buf, CancellationToken ct)
-    {
-        int total = 0;
-        while (total < buf.Length)
-        {
-            int r = await s.ReadAsync(buf, total, buf.Length - total, ct);
-            if (r == 0) break;
-            total += r;
-        }
-        return total;
-    }
-
     private static async Task<byte[]> ReadBytes(Stream s, int count, CancellationToken ct)
     {
         var buf = new byte[count];
-        if (await Read(s, buf, ct) < count) throw new EndOfStreamException();
+        await s.ReadExactlyAsync(buf, ct);
         return buf;
     }
 
