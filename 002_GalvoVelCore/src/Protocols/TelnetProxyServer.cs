@@ -101,8 +101,8 @@ public class TelnetProxyServer : ProxyListenerBase
             if (await s.ReadAsync(one, ct) == 0) return bytes.Count > 0 ? Encoding.UTF8.GetString(bytes.ToArray()) : null;
             if (one[0] == 0xFF)
             {
-                await s.ReadAsync(one, ct);
-                if (one[0] >= 251 && one[0] <= 254) await s.ReadAsync(one, ct);
+                await s.ReadExactlyAsync(one, ct);
+                if (one[0] >= 251 && one[0] <= 254) await s.ReadExactlyAsync(one, ct);
                 continue;
             }
             if (one[0] == '\n') break;
