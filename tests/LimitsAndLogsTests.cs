@@ -102,8 +102,10 @@ public class LimitsAndLogsTests
         AppPaths.EnsureCreated();
         File.Delete(HeartbeatWriter.HeartbeatFile);
         using var host = Start(Settings());
-        for (int i = 0; i < 50 && !File.Exists(HeartbeatWriter.HeartbeatFile); i++) await Task.Delay(100);
-        var beat = DateTime.Parse(File.ReadAllText(HeartbeatWriter.HeartbeatFile)).ToUniversalTime();
-        Assert.InRange(DateTime.UtcNow - beat, TimeSpan.Zero, TimeSpan.FromSeconds(15));
+        // Other tests' hosts write the same file: wait for a whole, readable beat.
+        var beat = DateTime.MinValue;
+        for (int i = 0; i < 50 && !(File.Exists(HeartbeatWriter.HeartbeatFile) && DateTime.TryParse(File.ReadAllText(HeartbeatWriter.HeartbeatFile), out beat)); i++)
+            await Task.Delay(100);
+        Assert.InRange(DateTime.UtcNow - beat.ToUniversalTime(), TimeSpan.Zero, TimeSpan.FromSeconds(15));
     }
 }

@@ -61,7 +61,7 @@ public class ProxyJobTests
         using (var c = new Client(port))
         {
             await c.Send($"GET http://127.0.0.1:{origin.Port}/page HTTP/1.1\r\nHost: 127.0.0.1:{origin.Port}\r\n\r\n");
-            Assert.EndsWith("GET /page ", await c.ReadUntil("GET /page "));
+            Assert.EndsWith("GET /page ", await c.ReadUntil("until the proxy closes"));
         }
         using (var c = new Client(port))
         {
