@@ -50,6 +50,7 @@ public class ProxyJobTests
         using var host = Start(Settings(s => { s.AuthMode = AuthMode.UserPassword; s.Accounts.Add(Account("ali", "s3cret")); }));
         using (var c = await Socks5(host.Context.Settings.Ports.Socks5, "ali", "s3cret")) await Echoes(c);
         using (await Socks5(host.Context.Settings.Ports.Socks5, "ali", "wrong", expectReply: 1)) { }
+        Assert.Contains(host.Context.Logger.Recent(), e => e.Action == "REJECT: Geçersiz kullanıcı/şifre");
     }
 
     [Fact]

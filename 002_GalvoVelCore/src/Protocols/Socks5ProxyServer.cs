@@ -45,7 +45,10 @@ public class Socks5ProxyServer : ProxyListenerBase
 
                 var auth = await Ctx.Auth.AuthenticateAsync(clientIp, null, user, pass, "SOCKS5");
                 if (method == 2)
+                {
                     await stream.WriteAsync(new byte[] { 1, (byte)(auth.Success ? 0 : 1) }, ct);
+                    if (!auth.Success) { Ctx.Logger.Log(clientIp, user, "SOCKS5", "-", "REJECT: " + auth.Error, 0); return; }
+                }
 
                 var request = await ReadBytes(stream, 4, ct);
                 if (request[0] != 5) return;
@@ -64,7 +67,7 @@ public class Socks5ProxyServer : ProxyListenerBase
                 if (!auth.Success)
                 {
                     Ctx.Logger.Log(clientIp, user, "SOCKS5", target, "REJECT: " + auth.Error, 0);
-                    if (method == 0) await Reply(stream, 2);
+                    await Reply(stream, 2);
                     return;
                 }
                 user = auth.Username;
