@@ -27,18 +27,11 @@ public static class StreamRelay
             var target = host.Contains(':') ? $"[{host}]:{port}" : $"{host}:{port}";
             await socket.SendAsync(Encoding.ASCII.GetBytes($"CONNECT {target} HTTP/1.1\r\nHost: {target}\r\n\r\n"), timeout.Token);
 
-            // Yanıt başlıklarını bayt bayt oku (tünel verisine taşmamak için).
-            var header = new StringBuilder();
-            var one = new byte[1];
-            while (!header.ToString().EndsWith("\r\n\r\n"))
-            {
-                if (await socket.ReceiveAsync(one, timeout.Token) == 0 || header.Length > 8192)
-                    throw new IOException("Üst proxy bağlantıyı kapattı");
-                header.Append((char)one[0]);
-            }
-            var status = header.ToString().Split(' ', 3);
+            using var parentStream = new NetworkStream(socket, ownsSocket: false);
+            var head = await ReadHeadAsync(parentStream, timeout.Token) ?? throw new IOException("Üst proxy bağlantıyı kapattı");
+            var status = head.Split(' ', 3);
             if (status.Length < 2 || status[1] != "200")
-                throw new IOException($"Üst proxy bağlantıyı reddetti: {header.ToString().Split('\r')[0]}");
+                throw new IOException($"Üst proxy bağlantıyı reddetti: {head.Split('\r')[0]}");
             return socket;
         }
         catch
@@ -46,6 +39,21 @@ public static class StreamRelay
             socket.Dispose();
             throw;
         }
+    }
+
+    /// <summary>HTTP başlığını boş satıra kadar bayt bayt okur (gövdeye/tünele taşmadan); kapanırsa null.</summary>
+    public static async Task<string?> ReadHeadAsync(Stream s, CancellationToken ct)
+    {
+        var sb = new StringBuilder();
+        var one = new byte[1];
+        while (sb.Length < 65536)
+        {
+            if (await s.ReadAsync(one, ct) == 0) return null;
+            sb.Append((char)one[0]);
+            if (one[0] == '\n' && sb.Length >= 4 && sb[^2] == '\r' && sb[^3] == '\n' && sb[^4] == '\r')
+                return sb.ToString(0, sb.Length - 4);
+        }
+        return null;
     }
 
     /// <summary>İki yönde de bir taraf kapanana kadar aktarır; baytları bildirir, bant genişliğini sınırlar.</summary>

@@ -23,7 +23,7 @@ public partial class HttpProxyServer
             using (client)
             {
                 var stream = client.GetStream();
-                var head = await ReadHead(stream, ct);
+                var head = await StreamRelay.ReadHeadAsync(stream, ct);
                 if (head == null) return;
                 var lines = head.Split("\r\n");
                 var parts = lines[0].Split(' ');
@@ -176,21 +176,6 @@ public partial class HttpProxyServer
         if (status.Length < 2 || status[1] != "200") return;
         var contentType = lines.Skip(1).FirstOrDefault(l => l.StartsWith("Content-Type:", StringComparison.OrdinalIgnoreCase))?[13..].Trim();
         Ctx.Cache.Put(key, response[(end + 4)..], contentType ?? "application/octet-stream");
-    }
-
-    /// <summary>İstek satırı ve başlıkları bayt bayt okur (gövdeye/tünele taşmadan).</summary>
-    private static async Task<string?> ReadHead(Stream s, CancellationToken ct)
-    {
-        var sb = new StringBuilder();
-        var one = new byte[1];
-        while (sb.Length < 65536)
-        {
-            if (await s.ReadAsync(one, ct) == 0) return null;
-            sb.Append((char)one[0]);
-            if (one[0] == '\n' && sb.Length >= 4 && sb[^2] == '\r' && sb[^3] == '\n' && sb[^4] == '\r')
-                return sb.ToString(0, sb.Length - 4);
-        }
-        return null;
     }
 
     private static async Task WriteText(Stream s, int code, string msg, string? text)
