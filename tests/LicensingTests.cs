@@ -57,6 +57,10 @@ public class LicensingTests
         var cached = UpdateState.GetCached();
         Assert.True(cached.UpdateAvailable && cached.Mandatory && cached.LatestVersion == "9.1.0");
 
+        cached.LatestVersion = "1.0.0"; // güncelleme kuruldu, sonuç aralık içinde önbellekten gelir
+        UpdateState.Save(cached);
+        Assert.False((await UpdateChecker.CheckAsync()).UpdateAvailable);
+
         FakeVendor.UpdateAnswer = FakeVendor.UpdateAnswer.Replace("9.1.0", "9.2.0");
         Assert.Equal("Güncelleme yanıt imzası geçersiz.", (await UpdateChecker.CheckAsync(force: true)).Error);
     }

@@ -125,4 +125,25 @@ public class RulesTests
         }
         finally { monitor.Stop(); }
     }
+
+    [Fact]
+    public async Task Connection_list_and_cache_eviction_hold_while_other_clients_come_and_go()
+    {
+        var s = Settings(x => x.Cache.MaxSizeMb = 0);
+        var (connections, cache) = (new ConnectionManager(s), new HttpCache(s));
+        var end = DateTime.UtcNow.AddSeconds(1);
+        var clients = Enumerable.Range(0, 4).Select(n => Task.Factory.StartNew(() =>
+        {
+            var open = new Queue<string>();
+            for (int i = 0; DateTime.UtcNow < end; i++)
+                if (n < 2)
+                {
+                    open.Enqueue(connections.Register("127.0.0.1", null, "u" + n, "HTTP", null).Id);
+                    if (open.Count > 50) connections.Remove(open.Dequeue());
+                }
+                else cache.Put($"{n}/{i % 50}", new byte[1], "text/plain");
+        }, TaskCreationOptions.LongRunning)).ToArray();
+        while (DateTime.UtcNow < end) connections.Active();
+        await Task.WhenAll(clients);
+    }
 }

@@ -46,9 +46,9 @@ public class WatchdogTests
         finally { watchdog.Kill(); watchdog.WaitForExit(); KillStarted(dir); }
 
         // The user pressed Stop while GalvoVel still runs: no respawn.
+        File.Delete(starts);
         var running = Process.Start(exe);
         File.WriteAllText(Path.Combine(dir, "logs", ".proxy-stopped"), "");
-        File.Delete(starts);
         watchdog = Watchdog(exe);
         try
         {

@@ -118,7 +118,8 @@ public class ConnectionManager
 
     public ConnectionInfo[] Active(int maxCount = 0)
     {
-        int total = _conns.Count;
+        var values = _conns.Values; // tek anlık kopya: sayı ile içerik birbirini tutar
+        int total = values.Count;
         if (total == 0)
             return Array.Empty<ConnectionInfo>();
         int cap = maxCount > 0 ? Math.Min(maxCount, total) : total;
@@ -126,7 +127,7 @@ public class ConnectionManager
         {
             var all = new ConnectionInfo[total];
             int i = 0;
-            foreach (var c in _conns.Values)
+            foreach (var c in values)
                 all[i++] = c;
             Array.Sort(all, (a, b) => b.ConnectedAt.CompareTo(a.ConnectedAt));
             return all;

@@ -58,7 +58,7 @@ public class HttpCache
         long total = _cache.Values.Sum(v => (long)v.Data.Length);
         if (total <= maxBytes) return;
 
-        foreach (var key in _cache.Keys.OrderBy(k => _cache[k].Created).Take(10))
-            _cache.TryRemove(key, out _);
+        foreach (var kv in _cache.ToArray().OrderBy(kv => kv.Value.Created).Take(10))
+            _cache.TryRemove(kv.Key, out _);
     }
 }

@@ -29,6 +29,7 @@ public static class UpdateChecker
             if (cached != null)
             {
                 cached.CurrentVersion = current;
+                cached.UpdateAvailable = cached.UpdateAvailable && AppVersion.IsOlderThan(cached.LatestVersion);
                 return cached;
             }
         }
