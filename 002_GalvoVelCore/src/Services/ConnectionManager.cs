@@ -135,7 +135,7 @@ public class ConnectionManager
 
         var bucket = new ConnectionInfo[cap];
         int n = 0;
-        foreach (var c in _conns.Values)
+        foreach (var c in values)
         {
             if (n < cap)
             {
