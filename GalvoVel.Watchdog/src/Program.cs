@@ -211,11 +211,10 @@ namespace GalvoVel.Watchdog
             for (int i = 0; i < 8 && !string.IsNullOrEmpty(current); i++)
             {
                 foreach (string cfg in new[] { "Debug", "Release" })
-                    candidates.Add(Path.Combine(current, "GalvoVel.App", "bin", cfg, "net5.0-windows", "GalvoVel.exe"));
+                    candidates.Add(Path.Combine(current, "GalvoVel.App", "bin", cfg, "net10.0-windows", "GalvoVel.exe"));
 
                 candidates.Add(Path.Combine(current, "GalvoVel.exe"));
-                var parent = Directory.GetParent(current)?.FullName ?? "";
-                current = parent;
+                current = Directory.GetParent(current)?.FullName ?? "";
             }
 
             foreach (string c in candidates.Distinct())
