@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     {
         if (_host != null || _mandatoryBlock) return;
 
-        var host = (ProxyHost?)null;
+        ProxyHost? host = null;
         try
         {
             var settings = ConfigStore.Load();

@@ -13,7 +13,7 @@ public class ProxyHost : IDisposable
     private ProxyEngine _engine;
     private HealthMonitor _health;
     private ComplianceMonitor _compliance;
-    private Infrastructure.HeartbeatWriter _heartbeat;
+    private HeartbeatWriter _heartbeat;
     private ProxySettings _settings;
 
     public ProxyContext Context => _engine?.Context;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using GalvoVel.Core.Models;
@@ -12,7 +13,7 @@ public class BandwidthLimiter
     {
         public long LimitKbps;
     }
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Bucket> _buckets = new();
+    private readonly ConcurrentDictionary<string, Bucket> _buckets = new();
 
     public BandwidthLimiter(ProxySettings settings) => _settings = settings;
 

@@ -35,7 +35,7 @@ public class ConnectionManager
             if (currentValue >= max)
                 return false;
         }
-        while (System.Threading.Interlocked.CompareExchange(ref _activeSlots, currentValue + 1, currentValue) != currentValue);
+        while (Interlocked.CompareExchange(ref _activeSlots, currentValue + 1, currentValue) != currentValue);
         return true;
     }
 
@@ -43,7 +43,7 @@ public class ConnectionManager
     {
         if (_settings.Production.MaxTotalConnections <= 0)
             return;
-        System.Threading.Interlocked.Decrement(ref _activeSlots);
+        Interlocked.Decrement(ref _activeSlots);
     }
 
     public bool CanAcceptNew()
