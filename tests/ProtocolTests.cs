@@ -5,7 +5,7 @@ using static GalvoVel.Tests.TestRun;
 
 namespace GalvoVel.Tests;
 
-public class ProxyJobTests
+public class ProtocolTests
 {
     private static byte[] Socks4Request(int port, byte[] ip, string user, string? host = null) =>
         new byte[] { 4, 1, (byte)(port >> 8), (byte)port }.Concat(ip).Concat(Encoding.ASCII.GetBytes(user)).Append((byte)0)
