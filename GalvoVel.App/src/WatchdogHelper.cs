@@ -10,8 +10,7 @@ public static class WatchdogHelper
 {
     public static bool IsRunning()
     {
-        var processes = Process.GetProcessesByName("GalvoVel.Watchdog");
-        return processes.Length > 0;
+        return Process.GetProcessesByName("GalvoVel.Watchdog").Length > 0;
     }
 
     public static string ResolveWatchdogExe()
@@ -55,11 +54,10 @@ public static class WatchdogHelper
         {
             AppPaths.EnsureCreated();
             var wd = Path.GetDirectoryName(watchdogExe) ?? baseDir;
-            var args = $"--exe \"{proxyExe}\"";
             var psi = new ProcessStartInfo
             {
                 FileName = watchdogExe,
-                Arguments = args,
+                Arguments = $"--exe \"{proxyExe}\"",
                 WorkingDirectory = wd,
                 UseShellExecute = false,
                 CreateNoWindow = true,
